@@ -193,7 +193,7 @@ namespace Get.Front.WelteRix.Api
 
             return string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<CyberGuest>(json);
         }
-        internal static async Task<SendOrderResponse> SendOrder(Order order, IViewManager vm)
+        internal static async Task<SendOrderResponse> SendOrder(Order order, IViewManager vm = null)
         {
             string uri = $"/bfftorsavel/cafe/order";
             string json = await SendRequest(_post, uri, vm, order);
@@ -204,7 +204,7 @@ namespace Get.Front.WelteRix.Api
         /// Connectivity and access failures are turned into a payment-specific message and a null
         /// result, so this method does not rethrow WebException.
         /// </summary>
-        internal static async Task<OrderIdData> OrderPay(OrderPay orderPay, IViewManager vm)
+        internal static async Task<OrderIdData> OrderPay(OrderPay orderPay, IViewManager vm = null)
         {
             try
             {
@@ -221,7 +221,7 @@ namespace Get.Front.WelteRix.Api
                 return null;
             }
         }
-        internal static async Task<OrderIdData> OrderCancel(OrderIdData orderIdData, IViewManager vm)
+        internal static async Task<OrderIdData> OrderCancel(OrderIdData orderIdData, IViewManager vm = null)
         {
             string uri = $"/bfftorsavel/cafe/order/cancel";
             string json = await SendRequest(_post, uri, vm, orderIdData);
