@@ -232,6 +232,7 @@ namespace Get.Front.WelteRix
                 // These are created only after every check has passed, so a misconfigured plugin
                 // never opens the database or the API client.
                 _subs.Add(new OrdersDb());
+                CustomDataHandler.RemoveAllOldOrders();
                 _subs.Add(new ApiClient());
 
                 // The flag starts false, so order events are processed until a session closing is

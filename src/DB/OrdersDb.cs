@@ -75,12 +75,16 @@ namespace Get.Front.WelteRix.DB
         }
 
         /// <summary>
-        /// Removal is by the Guid key passed to the collection, while entries are added as strings
-        /// through Add.
+        /// Looks up the collection key under which Add stored the id as a string; an id that is not
+        /// stored removes nothing.
         /// </summary>
         public static void Remove(Guid orderId)
         {
-            _orderIds.Remove(orderId);
+            var guid = _orderIds.GetAll().FirstOrDefault(i => i.Value == orderId.ToString()).Key;
+
+            if (guid == Guid.Empty) return;
+
+            _orderIds.Remove(guid);
         }
         #endregion
 

@@ -114,6 +114,7 @@ namespace Get.Front.WelteRix.Observers
             {
                 LogHandler.LogPrinter.Error($"Failed cancel order {order.Number} ({order.Id}) with ExternalId: {data.SendOrderResponse.OrderId}");
 
+                failedOrder = new FailedOrder(order.Id, data.SendOrderResponse.OrderId);
                 OrdersDb.AddFailedCloseOrder(failedOrder);
 
                 return null;
