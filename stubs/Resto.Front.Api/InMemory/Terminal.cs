@@ -39,6 +39,7 @@ namespace Resto.Front.Api.InMemory
         private readonly List<(string Caption, Action<(IOrder, IOperationService, IViewManager)> Callback)> _buttons =
             new List<(string, Action<(IOrder, IOperationService, IViewManager)>)>();
         private readonly List<IPaymentProcessor> _paymentSystems = new List<IPaymentProcessor>();
+        private readonly object _logLock = new object();
 
         private readonly Subject<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)> _navigatingToPaymentScreen =
             new Subject<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)>();
@@ -125,8 +126,13 @@ namespace Resto.Front.Api.InMemory
         private static bool IsPaymentRefusal(Exception e) =>
             e is PaymentActionFailedException || e is PaymentActionCancelledException;
 
-        private IPaymentProcessor PaymentSystemOf(PaymentType type) =>
-            _paymentSystems.FirstOrDefault(p => type.PaymentSystemKey != null && p.PaymentSystemKey == type.PaymentSystemKey);
+        /// <summary>Calls the payment system of the type, where it has one; true when that refused the action.</summary>
+        private bool PaymentSystemRefuses(PaymentType type, Action<IPaymentProcessor> call)
+        {
+            var paymentSystem = _paymentSystems.FirstOrDefault(p => type.PaymentSystemKey != null && p.PaymentSystemKey == type.PaymentSystemKey);
+
+            return paymentSystem != null && Call(() => call(paymentSystem), IsPaymentRefusal) != null;
+        }
 
         #endregion
 
@@ -200,10 +206,7 @@ namespace Resto.Front.Api.InMemory
         /// <summary>Adds a payment of the type for the unpaid rest; null when the payment system refused it.</summary>
         public PaymentItem AddPayment(Order order, PaymentType type)
         {
-            var paymentSystem = PaymentSystemOf(type);
-
-            if (paymentSystem != null
-                && Call(() => paymentSystem.CollectData(order.Id, type.Id, Cashier, null, this, null), IsPaymentRefusal) != null)
+            if (PaymentSystemRefuses(type, p => p.CollectData(order.Id, type.Id, Cashier, null, this, null)))
                 return null;
 
             var payment = new PaymentItem { Type = type, Sum = order.GetUnpaidSum() };
@@ -211,8 +214,7 @@ namespace Resto.Front.Api.InMemory
             order.Payments.Add(payment);
             Changed(order);
 
-            if (paymentSystem != null
-                && Call(() => paymentSystem.OnPaymentAdded(order, payment, Cashier, this, null, this, null), IsPaymentRefusal) != null)
+            if (PaymentSystemRefuses(type, p => p.OnPaymentAdded(order, payment, Cashier, this, null, this, null)))
             {
                 order.Payments.Remove(payment);
                 Changed(order);
@@ -223,10 +225,7 @@ namespace Resto.Front.Api.InMemory
 
         public bool DeletePayment(Order order, PaymentItem payment)
         {
-            var paymentSystem = PaymentSystemOf(payment.Type);
-
-            if (paymentSystem != null
-                && Call(() => paymentSystem.OnPaymentDeleting(order, payment, Cashier, this, null, this, null), IsPaymentRefusal) != null)
+            if (PaymentSystemRefuses(payment.Type, p => p.OnPaymentDeleting(order, payment, Cashier, this, null, this, null)))
                 return false;
 
             order.Payments.Remove(payment);
@@ -245,13 +244,8 @@ namespace Resto.Front.Api.InMemory
             }
 
             foreach (var payment in order.Payments.ToList())
-            {
-                var paymentSystem = PaymentSystemOf(payment.Type);
-
-                if (paymentSystem != null
-                    && Call(() => paymentSystem.Pay(payment.Sum, order, payment, Guid.NewGuid(), null, Cashier, this, null, this, null), IsPaymentRefusal) != null)
+                if (PaymentSystemRefuses(payment.Type, p => p.Pay(payment.Sum, order, payment, Guid.NewGuid(), null, Cashier, this, null, this, null)))
                     return false;
-            }
 
             order.Status = OrderStatus.Closed;
             Changed(order);
@@ -270,13 +264,8 @@ namespace Resto.Front.Api.InMemory
             }
 
             foreach (var payment in order.Payments)
-            {
-                var paymentSystem = PaymentSystemOf(payment.Type);
-
-                if (paymentSystem != null
-                    && Call(() => paymentSystem.ReturnPayment(payment.Sum, order.Id, payment.Type.Id, Guid.NewGuid(), null, Cashier, null, this, null), IsPaymentRefusal) != null)
+                if (PaymentSystemRefuses(payment.Type, p => p.ReturnPayment(payment.Sum, order.Id, payment.Type.Id, Guid.NewGuid(), null, Cashier, null, this, null)))
                     return false;
-            }
 
             Say("terminal", $"order {order.Number} refunded");
 
@@ -323,7 +312,7 @@ namespace Resto.Front.Api.InMemory
 
         private void WriteLog(string level, string message)
         {
-            lock (_customData)
+            lock (_logLock)
                 File.AppendAllText(Path.Combine(_dataDirectory, "plugin.log"),
                     $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} {message}{Environment.NewLine}");
         }
