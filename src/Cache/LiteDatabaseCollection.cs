@@ -25,15 +25,11 @@ namespace Get.Common.Cache
         }
 
         /// <summary>
-        /// Stores the entity under a new key and returns that key.
+        /// Stores the entity under a new key.
         /// </summary>
-        public Guid Add(T entity)
+        public void Add(T entity)
         {
-            var key = Guid.NewGuid();
-
-            _collection.Insert(new Entry { Id = key, Value = entity });
-
-            return key;
+            _collection.Insert(new Entry { Id = Guid.NewGuid(), Value = entity });
         }
 
         public List<T> GetAllEntities()

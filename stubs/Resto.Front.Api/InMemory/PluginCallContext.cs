@@ -70,8 +70,6 @@ namespace Resto.Front.Api.InMemory
             });
         }
 
-        public override void Send(SendOrPostCallback callback, object state) => callback(state);
-
         private void Add(Exception ex)
         {
             lock (_lock)
