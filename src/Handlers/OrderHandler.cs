@@ -16,11 +16,11 @@ namespace Get.Front.WelteRix.Handlers
         private const string _source = "[OrderHandler]";
 
         /// <summary>
-        /// async void, so the caller cannot await it. An OperationCanceledException thrown before
-        /// the first await still reaches the host's navigation call synchronously and can block the
-        /// screen change; anything after the await cannot.
+        /// Runs synchronously and blocks on the async work, so an OperationCanceledException, from
+        /// the bill check or from a failed cancel or send, reaches the host's navigation call and
+        /// blocks the screen change.
         /// </summary>
-        internal static async void TryApplyDiscountBeforeScreenChange((Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.Data.Organization.IPointOfSale pointOfSale, Resto.Front.Api.IOperationService operationService, Resto.Front.Api.UI.IViewManager viewManager, Resto.Front.Api.OperationContexts.INavigatingToPaymentScreenOperationContext context) tuple)
+        internal static void TryApplyDiscountBeforeScreenChange((Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.Data.Organization.IPointOfSale pointOfSale, Resto.Front.Api.IOperationService operationService, Resto.Front.Api.UI.IViewManager viewManager, Resto.Front.Api.OperationContexts.INavigatingToPaymentScreenOperationContext context) tuple)
         {
             try
             {
@@ -47,7 +47,7 @@ namespace Get.Front.WelteRix.Handlers
                 if (tuple.order.BillTime != null)
                     return;
 
-                await TryApplyDiscounForOrderAsync((tuple.order, tuple.operationService, tuple.viewManager));
+                TryApplyDiscounForOrderAsync((tuple.order, tuple.operationService, tuple.viewManager)).GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {

@@ -143,7 +143,7 @@ namespace WelteRix.Tests
         }
 
         [Fact]
-        public void Payment_screen_after_a_bill_without_a_registered_order_is_stopped()
+        public void Payment_screen_is_stopped_after_a_bill_without_a_registered_order_or_when_the_send_fails()
         {
             using var front = new Front();
             var order = front.GuestOrder("1001");
@@ -153,6 +153,11 @@ namespace WelteRix.Tests
             Assert.False(front.Terminal.GoToPayment(order));
 
             Assert.Contains("[error popup] Нельзя применить скидку после печати пречека.", front.Text);
+
+            var failing = front.NewOrder();
+            CustomDataHandlerAdd(failing, "nobody");
+            Assert.False(front.Terminal.GoToPayment(failing));
+            Assert.Contains("[error popup] Не удалось отправить заказ в CyberHouse.", front.Text);
         }
 
         [Fact]

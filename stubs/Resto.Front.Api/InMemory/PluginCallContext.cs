@@ -8,7 +8,8 @@ namespace Resto.Front.Api.InMemory
     /// <summary>
     /// The synchronization context that plug-in code runs in. It counts the async void handlers started
     /// in it and the work posted to it, so the terminal can wait until they are done, and keeps what
-    /// those handlers throw, as a UI dispatcher would surface it.
+    /// those handlers throw, as a UI dispatcher would surface it. Only what the call itself throws reaches the
+    /// terminal's caller: what a handler throws after the call has returned comes too late to stop the action.
     /// </summary>
     internal sealed class PluginCallContext : SynchronizationContext
     {
@@ -17,9 +18,13 @@ namespace Resto.Front.Api.InMemory
 
         public List<Exception> Errors { get; } = new List<Exception>();
 
-        /// <summary>Runs the action here, waits for what it started and returns what was thrown.</summary>
-        public static List<Exception> Run(Action action, TimeSpan timeout)
+        /// <summary>
+        /// Runs the action here, waits for what it started and returns what was thrown; <paramref name="thrown"/> is
+        /// what the action itself threw.
+        /// </summary>
+        public static List<Exception> Run(Action action, TimeSpan timeout, out Exception thrown)
         {
+            thrown = null;
             var context = new PluginCallContext();
             var previous = Current;
 
@@ -30,6 +35,7 @@ namespace Resto.Front.Api.InMemory
             }
             catch (Exception ex)
             {
+                thrown = ex;
                 context.Add(ex);
             }
             finally

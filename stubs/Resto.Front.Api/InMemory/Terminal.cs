@@ -101,13 +101,13 @@ namespace Resto.Front.Api.InMemory
         }
 
         /// <summary>
-        /// Runs plug-in code and shows what it threw. Returns the first exception that <paramref name="stops"/>
-        /// takes as the plug-in's refusal of the action, after showing its message.
+        /// Runs plug-in code and shows what it threw. Returns what the code threw in the call itself when
+        /// <paramref name="stops"/> takes it as the plug-in's refusal of the action, after showing its message.
         /// </summary>
         private Exception Call(Action action, Func<Exception, bool> stops = null)
         {
-            var errors = PluginCallContext.Run(action, PluginTimeout);
-            var refusal = stops == null ? null : errors.FirstOrDefault(stops);
+            var errors = PluginCallContext.Run(action, PluginTimeout, out var thrown);
+            var refusal = stops != null && thrown != null && stops(thrown) ? thrown : null;
 
             foreach (var error in errors.Where(e => e != refusal))
                 Say("error", $"plug-in failed: {error.GetBaseException().Message}");
