@@ -140,9 +140,9 @@ namespace Get.Front.WelteRix.Api
                 {
                     PluginContext.Operations.AddErrorMessage
                         ("Доступ запрещен\nПроверьте настройки авторизации и повторите запрос.", _pluginName);
-                    // Rethrown as a bare WebException after the cashier has been notified, so
-                    // callers such as OrderPay can catch one exception type for every connectivity
-                    // or access failure.
+                    // Rethrown as a bare WebException after the cashier has been notified;
+                    // callers such as OrderPay catch it, and HttpRequestException, as connectivity
+                    // or access failures.
                     throw new System.Net.WebException();
                 }
                 if (ex.Message.Contains("Server error"))
@@ -202,7 +202,7 @@ namespace Get.Front.WelteRix.Api
         }
         /// <summary>
         /// Connectivity and access failures are turned into a payment-specific message and a null
-        /// result, so this method does not rethrow WebException.
+        /// result, so this method does not rethrow WebException or HttpRequestException.
         /// </summary>
         internal static async Task<OrderIdData> OrderPay(OrderPay orderPay, IViewManager vm = null)
         {
@@ -213,7 +213,7 @@ namespace Get.Front.WelteRix.Api
 
                 return string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<OrderIdData>(json);
             }
-            catch (System.Net.WebException)
+            catch (Exception ex) when (ex is System.Net.WebException || ex is HttpRequestException)
             {
                 PluginContext.Operations.AddErrorMessage
                     ("Не удалось отправить оплату по заказу. Проверьте интернет соединение. Отмените заказ и закройте его повторно.",

@@ -119,6 +119,8 @@ namespace WelteRix.Tests
             Assert.Contains("[error] WelteRix: Не удалось отправить оплату по заказу.", front.Text);
 
             await responder.StopAsync();
+            Assert.Null(await ApiClient.OrderPay(new OrderPay { OrderId = 1 }));
+            Assert.Contains("[error] WelteRix: Сервер недоступен.", front.Text);
         }
 
         [Fact]
