@@ -77,7 +77,7 @@ namespace Get.Front.WelteRix.DTOs
                     }
                 }
 
-                var commonModifiers = compoundProduct.CommonModifiers.Where(m => !m.Deleted && m.PayableAmount > decimal.Zero);
+                var commonModifiers = compoundProduct.CommonModifiers?.Where(m => !m.Deleted && m.PayableAmount > decimal.Zero) ?? new List<IOrderModifierItem>();
                 foreach (var commonModifier in commonModifiers)
                 {
                     foreach (var appliedDiscont in order.AppliedDiscounts)
@@ -93,10 +93,9 @@ namespace Get.Front.WelteRix.DTOs
                 }
 
 				// Percent is truncated toward zero by the int cast, so 150 discount on 4 × 100
-				// gives 37, not 38. Modifier prices are left out of the base here but their
-				// discounts are included, so the percent can exceed what the primary component
-				// alone would show.
-				int discountPercent = compoundProduct.PrimaryComponent.Price == decimal.Zero ? 0 : (int)(discountItemSum * 100 / (compoundProduct.PrimaryComponent.Price * compoundProduct.Amount));
+				// gives 37, not 38. The base includes the prices of the paid common modifiers,
+				// as their discounts are included.
+				int discountPercent = compoundProduct.PrimaryComponent.Price == decimal.Zero ? 0 : (int)(discountItemSum * 100 / (compoundProduct.PrimaryComponent.Price * compoundProduct.Amount + commonModifiers.Select(m => m.Cost).Sum()));
 				items.Add(new Item(compoundProduct, discountPercent));
             }
 
@@ -208,9 +207,7 @@ namespace Get.Front.WelteRix.DTOs
 		{
 			var sum = orderProductItem.ResultSum;
 			decimal sum2 = 0;
-			// AssignedModifiers is dereferenced here without the null check used on the next loop,
-			// so a null collection throws before that fallback is reached.
-			var priceToIn = orderProductItem.Price * orderProductItem.Amount + orderProductItem.AssignedModifiers.Where(m => !m.Deleted && m.Cost > decimal.Zero).Select(s => s.Cost).Sum();
+			var priceToIn = orderProductItem.Price * orderProductItem.Amount + (orderProductItem.AssignedModifiers?.Where(m => !m.Deleted && m.Cost > decimal.Zero).Select(s => s.Cost).Sum() ?? 0);
 			foreach (var modifier in orderProductItem.AssignedModifiers?.Where(m => !m.Deleted && m.Cost > decimal.Zero) ?? new List<IOrderModifierItem>())
 			{
 				sum2 += modifier.ResultSum;
@@ -245,13 +242,11 @@ namespace Get.Front.WelteRix.DTOs
 		{
 			var sum = compoundProductItem.PrimaryComponent.ResultSum;
 			decimal sum2 = 0;
-			// When CommonModifiers is null the whole sum becomes null and GetValueOrDefault turns
-			// the price into zero, dropping the primary component too.
-			var priceToIn = (compoundProductItem.PrimaryComponent.Price * compoundProductItem.Amount + 
-				compoundProductItem.CommonModifiers
+			var priceToIn = compoundProductItem.PrimaryComponent.Price * compoundProductItem.Amount + 
+				(compoundProductItem.CommonModifiers
 				?.Where(m => !m.Deleted && m.Cost > decimal.Zero)
 				?.Select(m => m.Cost)
-				?.Sum()).GetValueOrDefault();
+				?.Sum() ?? 0);
 			foreach (var modifier in compoundProductItem.CommonModifiers?.Where(m => !m.Deleted && m.Cost > decimal.Zero)
 					 ?? new List<IOrderModifierItem>())
 			{

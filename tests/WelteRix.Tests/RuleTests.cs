@@ -29,6 +29,9 @@ namespace WelteRix.Tests
         private record Compound(Guid Id, bool Deleted, decimal Amount, IOrderCompoundItemComponent PrimaryComponent,
             IReadOnlyList<IOrderModifierItem> CommonModifiers) : IOrderCompoundItem;
 
+        private record ProductItem(Guid Id, bool Deleted, IProduct Product, decimal Price, decimal Amount, decimal ResultSum,
+            IReadOnlyList<IOrderModifierItem> AssignedModifiers) : IOrderProductItem;
+
         private record Period(Guid Id) : IOrderServiceItemPeriod;
 
         private record ServiceItem(Guid Id, bool Deleted, IProduct Service, decimal Cost, decimal ResultSum,
@@ -68,21 +71,23 @@ namespace WelteRix.Tests
             var sauce = new Modifier(Guid.NewGuid(), false, 1, 20, 20);
             var hall = new Product { Id = Guid.NewGuid(), Name = "Hall hour" };
             var period = new Period(Guid.NewGuid());
-            var discounts = new Dictionary<Guid, decimal> { [primary.Id] = 150, [period.Id] = 3 };
+            var discounts = new Dictionary<Guid, decimal> { [primary.Id] = 150, [sauce.Id] = 10, [period.Id] = 3 };
             var fake = new FakeOrder(
                 new IOrderRootItem[]
                 {
                     new Compound(Guid.NewGuid(), false, 4, primary, new[] { sauce }),
                     new ServiceItem(Guid.NewGuid(), false, hall, 12.345m, 9.345m, new[] { period }),
+                    new ProductItem(Guid.NewGuid(), false, meal, 30, 1, 30, null),
                 },
-                new[] { new Applied(null, 153, discounts) });
+                new[] { new Applied(null, 163, discounts) });
 
             var items = Order.TryGetItems(fake);
 
-            Assert.Equal((meal.Id.ToString(), 4m, 42000, 37, 27000),
+            Assert.Equal((meal.Id.ToString(), 4m, 42000, 38, 27000),
                 (items[0].Id, items[0].Count, items[0].Price, items[0].Discount, items[0].Total));
+            Assert.Equal((3000, 3000), (items[1].Price, items[1].Total));
             Assert.Equal((hall.Id.ToString(), 1m, 1234, 24, 934),
-                (items[1].Id, items[1].Count, items[1].Price, items[1].Discount, items[1].Total));
+                (items[2].Id, items[2].Count, items[2].Price, items[2].Discount, items[2].Total));
         }
 
         [Fact]
