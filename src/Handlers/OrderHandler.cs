@@ -205,9 +205,10 @@ namespace Get.Front.WelteRix.Handlers
 
         /// <summary>
         /// Replaces any existing loyalty discount with a flexible sum equal to percent of FullSum,
-        /// rounded to 2 places; e.g. 1234.56 × 7% = 86.4192 → 86.42.
+        /// rounded to 2 places; e.g. 1234.56 × 7% = 86.4192 → 86.42. A concurrent change of the
+        /// order is retried once.
         /// </summary>
-        private static bool ApplyDiscount((Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.IOperationService operationService, Resto.Front.Api.UI.IViewManager viewManager) tuple, Resto.Front.Api.Data.Orders.IDiscountItem currentDiscount = null)
+        private static bool ApplyDiscount((Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.IOperationService operationService, Resto.Front.Api.UI.IViewManager viewManager) tuple, Resto.Front.Api.Data.Orders.IDiscountItem currentDiscount = null, bool retried = false)
         {
             try
             {
@@ -234,14 +235,14 @@ namespace Get.Front.WelteRix.Handlers
 
                 return true;
             }
-            catch (EntityModifiedException ex)
+            catch (EntityModifiedException ex) when (!retried)
             {
                 LogHandler.LogPrinter.Error(_source, (ex.InnerException ?? (Exception)ex));
                 LogHandler.LogPrinter.FullError(_source, ex);
 
                 Thread.Sleep(2000);
                 tuple.order = PluginContext.Operations.GetOrderById(tuple.order.Id);
-                return ApplyDiscount(tuple);
+                return ApplyDiscount(tuple, tuple.order.Discounts.FirstOrDefault(d => d.DiscountType.Id == WelteRixPlugin.DiscountType.Id), true);
             }
             catch (ArgumentOutOfRangeException ex) when (ex.Message.Contains("doesn't fit for the currency settings"))
             {

@@ -1,8 +1,12 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Get.Front.WelteRix.DB;
 using Get.Front.WelteRix.DTOs;
+using Get.Front.WelteRix.Handlers;
 using Get.Front.WelteRix.Properties;
+using Resto.Front.Api;
+using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.InMemory;
 using Xunit;
 using Order = Resto.Front.Api.InMemory.Order;
@@ -165,6 +169,11 @@ namespace WelteRix.Tests
         {
             using var front = new Front();
             var order = front.GuestOrder("1001", "Cheesecake");
+            Assert.True(front.Terminal.GoToPayment(order));
+            var changed = DispatchProxy.Create<IOperationService, ChangedMeanwhile>();
+            ((ChangedMeanwhile)(object)changed).Terminal = front.Terminal;
+            OrderHandler.TryApplyDiscountBeforeBill((order, front.Terminal.Cashier, changed, front.Terminal));
+            Assert.Equal(32.00m, order.Discounts.Single().DiscountSum);
 
             Assert.True(front.Terminal.PrintBill(order));
             Assert.Equal(32.00m, order.Discounts.Single().DiscountSum);
@@ -175,6 +184,25 @@ namespace WelteRix.Tests
             Assert.False(front.Terminal.PrintBill(failing));
             Assert.Null(failing.BillTime);
             Assert.Contains("[error popup] Произошла одна или несколько ошибок в процессе применения скидок.", front.Text);
+        }
+
+        /// <summary>The terminal's operations, where the first deletion of a discount meets a change made meanwhile.</summary>
+        public class ChangedMeanwhile : DispatchProxy
+        {
+            private bool _changed;
+
+            public Terminal Terminal { get; set; }
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                if (method.Name == nameof(IOperationService.DeleteDiscount) && !_changed)
+                {
+                    _changed = true;
+                    throw new EntityModifiedException();
+                }
+
+                return method.Invoke(Terminal, args);
+            }
         }
 
         private static void CustomDataHandlerAdd(Order order, string userId) =>
