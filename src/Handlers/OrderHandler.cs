@@ -163,7 +163,7 @@ namespace Get.Front.WelteRix.Handlers
             {
                 if (orderItem is Resto.Front.Api.Data.Orders.IOrderProductItem orderProductItem && !orderItem.Deleted)
                 {
-                    discountItems.Add((orderItem.Id, orderProductItem.Price * orderProductItem.Amount * (decimal)(customData.DiscountPercent / 100)));
+                    discountItems.Add((orderItem.Id, orderProductItem.Price * orderProductItem.Amount * ((decimal)customData.DiscountPercent / 100)));
                 }
             }
             return discountItems.Count > 0;
