@@ -206,7 +206,7 @@ namespace WelteRix.Tests
         }
 
         private static void CustomDataHandlerAdd(Order order, string userId) =>
-            Get.Front.WelteRix.Handlers.CustomDataHandler.AddOrUpdate(new CustomData { OrderId = order.Id, UserId = userId, DiscountPercent = 5 });
+            CustomDataHandler.AddOrUpdate(new CustomData { OrderId = order.Id, UserId = userId, DiscountPercent = 5 });
 
         [Fact]
         public void Bonus_payment_is_added_paid_and_deleted_after_paying()
