@@ -1,8 +1,13 @@
 using Get.Front.WelteRix.Api;
 using Get.Front.WelteRix.DTOs;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Organization;
+using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Extensions;
+using Resto.Front.Api.OperationContexts;
+using Resto.Front.Api.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,12 +25,10 @@ namespace Get.Front.WelteRix.Handlers
         /// the bill check or from a failed cancel or send, reaches the host's navigation call and
         /// blocks the screen change.
         /// </summary>
-        internal static void TryApplyDiscountBeforeScreenChange((Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.Data.Organization.IPointOfSale pointOfSale, Resto.Front.Api.IOperationService operationService, Resto.Front.Api.UI.IViewManager viewManager, Resto.Front.Api.OperationContexts.INavigatingToPaymentScreenOperationContext context) tuple)
+        internal static void TryApplyDiscountBeforeScreenChange((IOrder order, IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext context) tuple)
         {
             try
             {
-                var terminal = PluginContext.Operations.GetHostTerminal();
-
                 // Orders without plugin data carry no loyalty guest, so nothing is applied.
                 if (!CustomDataHandler.TryGet(tuple.order.Id, out CustomData customData))
                     return;
@@ -47,7 +50,7 @@ namespace Get.Front.WelteRix.Handlers
                 if (tuple.order.BillTime != null)
                     return;
 
-                TryApplyDiscounForOrderAsync((tuple.order, tuple.operationService, tuple.viewManager)).GetAwaiter().GetResult();
+                TryApplyDiscountForOrderAsync((tuple.order, tuple.operationService, tuple.viewManager)).GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {
@@ -65,7 +68,7 @@ namespace Get.Front.WelteRix.Handlers
         /// Runs synchronously before bill printing and blocks on the async work with .Result. Any
         /// failure becomes an OperationCanceledException so that printing stops.
         /// </summary>
-        internal static void TryApplyDiscountBeforeBill((Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.Data.Security.IUser user, Resto.Front.Api.IOperationService operationService, Resto.Front.Api.UI.IViewManager viewManager) tuple)
+        internal static void TryApplyDiscountBeforeBill((IOrder order, IUser user, IOperationService operationService, IViewManager viewManager) tuple)
         {
             try
             {
@@ -83,19 +86,19 @@ namespace Get.Front.WelteRix.Handlers
                 if (!CustomDataHandler.TryGet(tuple.order.Id, out CustomData customData))
                     return;
 
-                if (!TryApplyDiscounForOrderAsync((tuple.order, tuple.operationService, tuple.viewManager)).Result)
+                if (!TryApplyDiscountForOrderAsync((tuple.order, tuple.operationService, tuple.viewManager)).Result)
                     throw new OperationCanceledException("Не удалось применить скидку. Попробуйте еще раз.");
             }
             catch (AggregateException ex)
             {
-                LogHandler.LogPrinter.Error((Exception)ex);
-                LogHandler.LogPrinter.FullError(_source, (Exception)ex);
+                LogHandler.LogPrinter.Error(ex);
+                LogHandler.LogPrinter.FullError(_source, ex);
                 throw new OperationCanceledException("Произошла одна или несколько ошибок в процессе применения скидок. Проверьте интернет подключение или обратитесь в техническую поддержку.");
             }
             catch (TaskCanceledException ex)
             {
-                LogHandler.LogPrinter.Error((Exception)ex);
-                LogHandler.LogPrinter.FullError(_source, (Exception)ex);
+                LogHandler.LogPrinter.Error(ex);
+                LogHandler.LogPrinter.FullError(_source, ex);
                 throw new OperationCanceledException("Произошла одна или несколько ошибок в процессе применения скидок. Проверьте интернет подключение или обратитесь в техническую поддержку.");
             }
             catch (OperationCanceledException)
@@ -114,11 +117,11 @@ namespace Get.Front.WelteRix.Handlers
         /// then send the current order. Sending before the cancel would leave two live copies at
         /// the service.
         /// </summary>
-        private static async System.Threading.Tasks.Task<bool> TryApplyDiscounForOrderAsync((Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.IOperationService operationService, Resto.Front.Api.UI.IViewManager viewManager) tuple)
+        private static async Task<bool> TryApplyDiscountForOrderAsync((IOrder order, IOperationService operationService, IViewManager viewManager) tuple)
         {
             // Checked before applying, so the success notice appears only the first time the
             // discount is added.
-            bool discountAlreadyAdded = tuple.order.AppliedDiscounts.Any((Func<Resto.Front.Api.Data.Orders.IAppliedDiscountItem, bool>)(d => d.Discount.DiscountType.Id == WelteRixPlugin.DiscountType.Id));
+            bool discountAlreadyAdded = tuple.order.AppliedDiscounts.Any(d => d.Discount.DiscountType.Id == WelteRixPlugin.DiscountType.Id);
 
             if (!TryApplyDiscount((tuple.order, tuple.operationService, tuple.viewManager)))
             {
@@ -156,19 +159,19 @@ namespace Get.Front.WelteRix.Handlers
         /// Deleted items and non-product root items are skipped. Returns false when no items
         /// qualify.
         /// </summary>
-        internal static bool TryGetDiscountItems(IReadOnlyList<Resto.Front.Api.Data.Orders.IOrderRootItem> orderProductItems, CustomData customData, out List<(Guid itemId, decimal discountSum)> discountItems)
+        internal static bool TryGetDiscountItems(IReadOnlyList<IOrderRootItem> orderProductItems, CustomData customData, out List<(Guid itemId, decimal discountSum)> discountItems)
         {
             discountItems = new List<(Guid itemId, decimal discountSum)>();
             foreach (var orderItem in orderProductItems)
             {
-                if (orderItem is Resto.Front.Api.Data.Orders.IOrderProductItem orderProductItem && !orderItem.Deleted)
+                if (orderItem is IOrderProductItem orderProductItem && !orderItem.Deleted)
                 {
                     discountItems.Add((orderItem.Id, orderProductItem.Price * orderProductItem.Amount * ((decimal)customData.DiscountPercent / 100)));
                 }
             }
             return discountItems.Count > 0;
         }
-        private static bool TryApplyDiscount((Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.IOperationService operationService, Resto.Front.Api.UI.IViewManager viewManager) tuple)
+        private static bool TryApplyDiscount((IOrder order, IOperationService operationService, IViewManager viewManager) tuple)
         {
             try
             {
@@ -178,7 +181,7 @@ namespace Get.Front.WelteRix.Handlers
 
                 // The existing loyalty discount is taken from this snapshot so that it can be
                 // removed before the new sum is added.
-                Resto.Front.Api.Data.Orders.IDiscountItem currentDiscount = tuple.order.Discounts.FirstOrDefault(d => d.DiscountType.Id == WelteRixPlugin.DiscountType.Id);
+                IDiscountItem currentDiscount = tuple.order.Discounts.FirstOrDefault(d => d.DiscountType.Id == WelteRixPlugin.DiscountType.Id);
 
                 tuple.order = PluginContext.Operations.GetOrderById(orderId);
 
@@ -187,7 +190,7 @@ namespace Get.Front.WelteRix.Handlers
 
                 tuple.order = PluginContext.Operations.GetOrderById(orderId);
 
-                Resto.Front.Api.Data.Orders.IAppliedDiscountItem appliedDiscount = tuple.order.AppliedDiscounts.FirstOrDefault(d => d.Discount.DiscountType.Id == WelteRixPlugin.DiscountType.Id);
+                IAppliedDiscountItem appliedDiscount = tuple.order.AppliedDiscounts.FirstOrDefault(d => d.Discount.DiscountType.Id == WelteRixPlugin.DiscountType.Id);
 
                 // Records the sum the host actually applied, which can differ from the computed
                 // one, as a string in the custom data.
@@ -208,7 +211,7 @@ namespace Get.Front.WelteRix.Handlers
         /// rounded to 2 places; e.g. 1234.56 × 7% = 86.4192 → 86.42. A concurrent change of the
         /// order is retried once.
         /// </summary>
-        private static bool ApplyDiscount((Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.IOperationService operationService, Resto.Front.Api.UI.IViewManager viewManager) tuple, Resto.Front.Api.Data.Orders.IDiscountItem currentDiscount = null, bool retried = false)
+        private static bool ApplyDiscount((IOrder order, IOperationService operationService, IViewManager viewManager) tuple, IDiscountItem currentDiscount = null, bool retried = false)
         {
             try
             {
@@ -237,7 +240,7 @@ namespace Get.Front.WelteRix.Handlers
             }
             catch (EntityModifiedException ex) when (!retried)
             {
-                LogHandler.LogPrinter.Error(_source, (ex.InnerException ?? (Exception)ex));
+                LogHandler.LogPrinter.Error(_source, ex.InnerException ?? ex);
                 LogHandler.LogPrinter.FullError(_source, ex);
 
                 Thread.Sleep(2000);
