@@ -244,8 +244,8 @@ namespace Get.Front.WelteRix
                 // No terminal or session filter here. Any bill cancellation of an order with
                 // plugin data is handled.
                 _subs.Add(Notifications.OrderBillCancelled
-                    .Where(i => CustomDataHandler.Contains(i.Item1.Id))
-                    .Subscribe(x => OrderObserver.CancelBillOrder(x.Item1)));
+                    .Where(i => CustomDataHandler.Contains(i.order.Id))
+                    .Subscribe(x => OrderObserver.CancelBillOrder(x.order)));
                 
                 // Reacts only while the cafe session is open, only to changes made on this
                 // terminal, and only for orders that carry plugin data. This keeps each deletion

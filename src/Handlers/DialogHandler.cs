@@ -28,7 +28,7 @@ namespace Get.Front.WelteRix.Handlers
         /// Blocks on the async dialog with Wait, so exceptions arrive wrapped in an
         /// AggregateException and are logged here.
         /// </summary>
-        public static void SearchClient((IOrder, IOperationService, IViewManager) tuple)
+        public static void SearchClient((IOrder order, IOperationService operationService, IViewManager viewManager) tuple)
         {
             try
             {
@@ -41,7 +41,7 @@ namespace Get.Front.WelteRix.Handlers
             }
         }
 
-        internal static void CheckBalance((IOrder, IOperationService, IViewManager) tuple)
+        internal static void CheckBalance((IOrder order, IOperationService operationService, IViewManager viewManager) tuple)
         {
             try
             {
@@ -54,13 +54,13 @@ namespace Get.Front.WelteRix.Handlers
             }
         }
 
-        private static async Task SearchClientDialog((IOrder, IOperationService, IViewManager) tuple)
+        private static async Task SearchClientDialog((IOrder order, IOperationService operationService, IViewManager viewManager) tuple)
         {
             // A guest cannot be linked once a bill has been printed; the bill must be cancelled
             // first.
-            if (tuple.Item1.BillTime.HasValue)
+            if (tuple.order.BillTime.HasValue)
             {
-                tuple.Item3.ShowOkPopup("WelteRix", "Отмените пречек перед добавлением гостя в заказ.");
+                tuple.viewManager.ShowOkPopup("WelteRix", "Отмените пречек перед добавлением гостя в заказ.");
 
                 return;
             }
@@ -71,20 +71,20 @@ namespace Get.Front.WelteRix.Handlers
                 TabTitleBarcode = "Отсканируйте карту гостя"
             };
 
-            var cardDialog = tuple.Item3.ShowExtendedInputDialog("WelteRix",
+            var cardDialog = tuple.viewManager.ShowExtendedInputDialog("WelteRix",
                     "Введите номер телефона гостя или отсканируйте карту", settings) as CardInputDialogResult;
 
             // Only card track data is used for the search; an empty input or a cancelled dialog
             // means no client.
             var client = cardDialog != null && !string.IsNullOrEmpty(cardDialog.Track2)
-                ? await SearchClient(tuple.Item3, cardDialog.Track2)
+                ? await SearchClient(tuple.viewManager, cardDialog.Track2)
                 : null;
 
             // Loyalty data starts unpaid and without an external order, so CloseOrder will send
             // the order on payment.
             if (client != null && CustomDataHandler.TryAddCustomData(new CustomData
             {
-                OrderId = tuple.Item1.Id,
+                OrderId = tuple.order.Id,
                 UserId = client.Owner.Id,
                 DiscountPercent = client.Discount,
                 DiscountSum = string.Empty,
@@ -93,15 +93,15 @@ namespace Get.Front.WelteRix.Handlers
                 SendOrderResponse = null
             }))
             {
-                tuple.Item3.ShowOkPopup("WelteRix", $"Гость успешно привязан к заказу.");
+                tuple.viewManager.ShowOkPopup("WelteRix", $"Гость успешно привязан к заказу.");
 
                 LogHandler
                     .LogPrinter
-                    .Info($"Guest successfully added to order {tuple.Item1.Number} (id: {tuple.Item1.Id}).");
+                    .Info($"Guest successfully added to order {tuple.order.Number} (id: {tuple.order.Id}).");
 
                 // Balance is divided by 100 with integer division when both are integers, for
                 // example 12345 shows as 123 points.
-                tuple.Item2.AddNotificationMessage($"Гость {client.Owner.Firstname} успешно привязан к заказу {tuple.Item1.Number}!\n" +
+                tuple.operationService.AddNotificationMessage($"Гость {client.Owner.Firstname} успешно привязан к заказу {tuple.order.Number}!\n" +
                                                    $"Баланс: {client.Balance / 100} баллов. " +
                                                    $"Скидка: {client.Discount}%. " +
                                                    $"Процент кэшбека: {client.Cashback}", "WelteRix");
@@ -110,7 +110,7 @@ namespace Get.Front.WelteRix.Handlers
 
             LogHandler
                 .LogPrinter
-                .Error($"Failed to add guest to order {tuple.Item1.Number} (id: {tuple.Item1.Id}).");
+                .Error($"Failed to add guest to order {tuple.order.Number} (id: {tuple.order.Id}).");
         }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace Get.Front.WelteRix.Handlers
         /// <summary>
         /// Only reports the guest balance, discount and cashback; nothing is linked to the order.
         /// </summary>
-        private static async Task CheckBalanceDialog((IOrder, IOperationService, IViewManager) tuple)
+        private static async Task CheckBalanceDialog((IOrder order, IOperationService operationService, IViewManager viewManager) tuple)
         {
             ExtendedInputDialogSettings settings = new ExtendedInputDialogSettings()
             {
@@ -151,7 +151,7 @@ namespace Get.Front.WelteRix.Handlers
                 TabTitleBarcode = "Отсканируйте карту гостя"
             };
 
-            var cardDialog = tuple.Item3.ShowExtendedInputDialog("WelteRix",
+            var cardDialog = tuple.viewManager.ShowExtendedInputDialog("WelteRix",
                 "Отсканируйте карту или введите вручную", settings) as CardInputDialogResult;
 
             if (cardDialog == null || string.IsNullOrEmpty(cardDialog.Track2))
@@ -159,14 +159,14 @@ namespace Get.Front.WelteRix.Handlers
                 return;
             }
 
-            var client = await SearchClient(tuple.Item3, cardDialog.Track2);
+            var client = await SearchClient(tuple.viewManager, cardDialog.Track2);
 
             if (client == null)
             {
                 return;
             }
 
-            tuple.Item2.AddNotificationMessage($"Гость: {client.Owner.Firstname}.\n" +
+            tuple.operationService.AddNotificationMessage($"Гость: {client.Owner.Firstname}.\n" +
                                                $"Баланс: {client.Balance / 100} баллов. " +
                                                $"Скидка: {client.Discount}%. " +
                                                $"Процент кэшбека: {client.Cashback}", "WelteRix");
@@ -176,20 +176,20 @@ namespace Get.Front.WelteRix.Handlers
         /// Unlinks the guest: cancels the remote order if one was sent, removes the plugin
         /// discount, then deletes the loyalty data.
         /// </summary>
-        public static void RemoveCyberGuest((IOrder, IOperationService, IViewManager) tuple)
+        public static void RemoveCyberGuest((IOrder order, IOperationService operationService, IViewManager viewManager) tuple)
         {
             try
             {
-                if (tuple.Item1.BillTime.HasValue)
+                if (tuple.order.BillTime.HasValue)
                 {
-                    tuple.Item3.ShowOkPopup("WelteRix", "Отмените пречек перед отвязкой гостя в заказе.");
+                    tuple.viewManager.ShowOkPopup("WelteRix", "Отмените пречек перед отвязкой гостя в заказе.");
 
                     return;
                 }
 
-                if (!CustomDataHandler.TryGet(tuple.Item1.Id, out CustomData data))
+                if (!CustomDataHandler.TryGet(tuple.order.Id, out CustomData data))
                 {
-                    tuple.Item2.AddNotificationMessage($"В заказе {tuple.Item1.Number} отсутвует гость WelteRix", "WelteRix");
+                    tuple.operationService.AddNotificationMessage($"В заказе {tuple.order.Number} отсутвует гость WelteRix", "WelteRix");
 
                     return;
                 }
@@ -197,29 +197,29 @@ namespace Get.Front.WelteRix.Handlers
                 bool needCancel = data.SendOrderResponse != null && data.SendOrderResponse.OrderId > 0;
                 // Blocks on CancelOrder; because of its repeat guard, a second unlink attempt on
                 // the same order returns null and is reported as a failed cancel.
-                var cancelResult = needCancel ? OrderObserver.CancelOrder(tuple.Item1).Result : null;
+                var cancelResult = needCancel ? OrderObserver.CancelOrder(tuple.order).Result : null;
 
                 // If the remote cancel fails the guest stays linked, so local and remote state
                 // stay consistent.
                 if (needCancel && cancelResult == null)
                 {
-                    tuple.Item3.ShowOkPopup("WelteRix", "Не удалось отменить заказ на стороне CyberHouse. Гость не был отвязан от заказа.");
+                    tuple.viewManager.ShowOkPopup("WelteRix", "Не удалось отменить заказ на стороне CyberHouse. Гость не был отвязан от заказа.");
 
                     return;
                 }
 
                 // Only the discount of the plugin's own discount type is removed; other discounts
                 // stay on the order.
-                var discount = tuple.Item1.Discounts.FirstOrDefault(d => Equals(d.DiscountType.Id, WelteRixPlugin.DiscountType.Id));
+                var discount = tuple.order.Discounts.FirstOrDefault(d => Equals(d.DiscountType.Id, WelteRixPlugin.DiscountType.Id));
 
                 if (discount != null)
                 {
-                    tuple.Item2.DeleteDiscount(discount, tuple.Item1, WelteRixPlugin.Credentials);
+                    tuple.operationService.DeleteDiscount(discount, tuple.order, WelteRixPlugin.Credentials);
                 }
 
                 CustomDataHandler.Remove(data.OrderId);
 
-                tuple.Item2.AddNotificationMessage($"Гость успешно отвязан от заказа {tuple.Item1.Number}.", "WelteRix");
+                tuple.operationService.AddNotificationMessage($"Гость успешно отвязан от заказа {tuple.order.Number}.", "WelteRix");
             }
             catch (Exception error)
             {
