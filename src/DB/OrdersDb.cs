@@ -8,18 +8,6 @@ using System.Linq;
 
 namespace Get.Front.WelteRix.DB
 {
-    using System;
-    using System.Collections.Generic;
-    using System.Linq;
-
-    using Get.Common.Cache;
-    using Get.Front.WelteRix.DTOs;
-
-    using Api;
-    using DTOs;
-    using Observers;
-    using Resto.Front.Api;
-
     /// <summary>
     /// LiteDB-backed store for linked order ids and failed cancel and close orders; all collections
     /// are static, so the last constructed instance owns them and methods fail before construction.

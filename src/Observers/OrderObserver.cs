@@ -11,17 +11,6 @@ using System.Threading.Tasks;
 
 namespace Get.Front.WelteRix.Observers
 {
-    using System.Threading.Tasks;
-
-    using Api;
-    using Properties;
-    using Get.Front.WelteRix.DB;
-    using Handlers;
-
-    using Resto.Front.Api;
-    using Resto.Front.Api.Data.Orders;
-    using DTOs;
-
     /// <summary>
     /// Reacts to order cancellation and payment by mirroring them to the loyalty service; all state
     /// is static and shared across orders.
