@@ -42,19 +42,19 @@ namespace Get.Front.WelteRix.Handlers
                 return;
             }
 
-            var propName = "WelteRixData" + string.Format("_{0}", customData.OrderId);
-            var tryParseExtData = PluginContext.Operations.TryGetCustomData(propName);
+            var propName = WelteRixPlugin.CustomDataKey + string.Format("_{0}", customData.OrderId);
+            var json = PluginContext.Operations.TryGetCustomData(propName);
 
-            if (tryParseExtData == null)
+            if (json == null)
             {
-                tryParseExtData = string.Empty;
+                json = string.Empty;
             }
 
             var order = PluginContext.Operations.GetOrderById(customData.OrderId);
 
             // An existing value is removed before the new one is written, so the key always holds
             // only the latest serialized data.
-            if (!string.IsNullOrEmpty(tryParseExtData))
+            if (!string.IsNullOrEmpty(json))
             {
                 PluginContext.Operations.TryRemoveCustomData(propName);
             }
@@ -78,19 +78,19 @@ namespace Get.Front.WelteRix.Handlers
 
         public static bool Contains(Guid orderId)
         {
-            var propName = "WelteRixData" + string.Format("_{0}", orderId);
-            var tryParseExtData = PluginContext.Operations.TryGetCustomData(propName);
+            var propName = WelteRixPlugin.CustomDataKey + string.Format("_{0}", orderId);
+            var json = PluginContext.Operations.TryGetCustomData(propName);
 
-            return !string.IsNullOrEmpty(tryParseExtData);
+            return !string.IsNullOrEmpty(json);
         }
 
         public static bool TryGet(Guid orderId, out CustomData customData)
         {
-            var propName = "WelteRixData" + string.Format("_{0}", orderId);
-            var tryParseCustomData = PluginContext.Operations.TryGetCustomData(propName);
+            var propName = WelteRixPlugin.CustomDataKey + string.Format("_{0}", orderId);
+            var json = PluginContext.Operations.TryGetCustomData(propName);
 
-            customData = !string.IsNullOrEmpty(tryParseCustomData)
-                ? JsonConvert.DeserializeObject<CustomData>(tryParseCustomData)
+            customData = !string.IsNullOrEmpty(json)
+                ? JsonConvert.DeserializeObject<CustomData>(json)
                 : null;
 
             return customData != null;
@@ -102,14 +102,14 @@ namespace Get.Front.WelteRix.Handlers
         /// </summary>
         public static void Save(CustomData customData)
         {
-            var propName = "WelteRixData" + string.Format("_{0}", customData.OrderId);
+            var propName = WelteRixPlugin.CustomDataKey + string.Format("_{0}", customData.OrderId);
 
             PluginContext.Operations.AddOrUpdateCustomData(propName, JsonConvert.SerializeObject(customData));
         }
 
         public static void Remove(Guid orderId)
         {
-            var propName = "WelteRixData" + string.Format("_{0}", orderId);
+            var propName = WelteRixPlugin.CustomDataKey + string.Format("_{0}", orderId);
 
             if (PluginContext.Operations.TryRemoveCustomData(propName))
             {
@@ -119,10 +119,10 @@ namespace Get.Front.WelteRix.Handlers
 
         public static bool ContainsExternalDataByOrderId(Guid orderId)
         {
-            var propName = "WelteRixData" + string.Format("_{0}", orderId);
-            var tryParseCustomData = PluginContext.Operations.TryGetCustomData(propName);
+            var propName = WelteRixPlugin.CustomDataKey + string.Format("_{0}", orderId);
+            var json = PluginContext.Operations.TryGetCustomData(propName);
 
-            return !string.IsNullOrEmpty(tryParseCustomData);
+            return !string.IsNullOrEmpty(json);
         }
 
         /// <summary>
@@ -135,7 +135,7 @@ namespace Get.Front.WelteRix.Handlers
 
             foreach (var order in orders)
             {
-                var propName = "WelteRixData" + string.Format("_{0}", order.Id);
+                var propName = WelteRixPlugin.CustomDataKey + string.Format("_{0}", order.Id);
 
                 PluginContext.Operations.TryRemoveCustomData(propName);
             }
@@ -148,12 +148,12 @@ namespace Get.Front.WelteRix.Handlers
 
             foreach (var order in orders)
             {
-                var propName = "WelteRixData" + string.Format("_{0}", order.Id);
-                var tryParseCustomData = PluginContext.Operations.TryGetCustomData(propName);
+                var propName = WelteRixPlugin.CustomDataKey + string.Format("_{0}", order.Id);
+                var json = PluginContext.Operations.TryGetCustomData(propName);
 
-                if (!string.IsNullOrEmpty(tryParseCustomData))
+                if (!string.IsNullOrEmpty(json))
                 {
-                    list.Add(JsonConvert.DeserializeObject<CustomData>(tryParseCustomData));
+                    list.Add(JsonConvert.DeserializeObject<CustomData>(json));
                 }
             }
 
@@ -184,7 +184,7 @@ namespace Get.Front.WelteRix.Handlers
 
                 // The key is built from the stored string, which matches the Guid form written in
                 // AddOrUpdate.
-                PluginContext.Operations.TryRemoveCustomData("WelteRixData" + "_" + id);
+                PluginContext.Operations.TryRemoveCustomData(WelteRixPlugin.CustomDataKey + "_" + id);
                 OrdersDb.Remove(guid);
                 LogHandler.LogPrinter.FullInfo($"Order with id {id} remove fromve DB");
             }
