@@ -66,9 +66,9 @@ namespace Get.Front.WelteRix.DTOs
 
                 // One item id can carry discounts from several applied discounts; only positive
                 // amounts are summed, so surcharges never reduce the total.
-                foreach (var appliedDiscont in order.AppliedDiscounts)
+                foreach (var appliedDiscount in order.AppliedDiscounts)
                 {
-                    var discounts = appliedDiscont.DiscountSumByOrderItemId.Where(d =>
+                    var discounts = appliedDiscount.DiscountSumByOrderItemId.Where(d =>
                         d.Key == compoundProduct.PrimaryComponent.Id &&
                         d.Value > decimal.Zero);
                     foreach (var discount in discounts)
@@ -80,9 +80,9 @@ namespace Get.Front.WelteRix.DTOs
                 var commonModifiers = compoundProduct.CommonModifiers?.Where(m => !m.Deleted && m.PayableAmount > decimal.Zero) ?? new List<IOrderModifierItem>();
                 foreach (var commonModifier in commonModifiers)
                 {
-                    foreach (var appliedDiscont in order.AppliedDiscounts)
+                    foreach (var appliedDiscount in order.AppliedDiscounts)
                     {
-                        var discounts = appliedDiscont.DiscountSumByOrderItemId.Where(d =>
+                        var discounts = appliedDiscount.DiscountSumByOrderItemId.Where(d =>
                             d.Key == commonModifier.Id &&
                             d.Value > decimal.Zero);
                         foreach (var discount in discounts)
@@ -108,9 +108,9 @@ namespace Get.Front.WelteRix.DTOs
                 // amount only.
                 List<IOrderModifierItem> modifiers = product.AssignedModifiers?.Where(m => !m.Deleted)?.ToList() ?? 
                     new List<IOrderModifierItem>();
-                foreach (var appliedDiscont in order.AppliedDiscounts)
+                foreach (var appliedDiscount in order.AppliedDiscounts)
                 {
-                    var discounts = appliedDiscont.DiscountSumByOrderItemId.Where(d =>
+                    var discounts = appliedDiscount.DiscountSumByOrderItemId.Where(d =>
                         d.Key == product.Id &&
                         d.Value > decimal.Zero);
                     foreach (var discount in discounts)
@@ -121,9 +121,9 @@ namespace Get.Front.WelteRix.DTOs
 
                 foreach (var modifier in modifiers)
                 {
-                    foreach (var appliedDiscont in order.AppliedDiscounts)
+                    foreach (var appliedDiscount in order.AppliedDiscounts)
                     {
-                        var discounts = appliedDiscont.DiscountSumByOrderItemId.Where(d =>
+                        var discounts = appliedDiscount.DiscountSumByOrderItemId.Where(d =>
                             d.Key == modifier.Id &&
                             d.Value > decimal.Zero);
                         foreach (var discount in discounts)
@@ -145,9 +145,9 @@ namespace Get.Front.WelteRix.DTOs
             {
                 var discountItemSum = 0m;
 
-                foreach (var appliedDiscont in order.AppliedDiscounts)
+                foreach (var appliedDiscount in order.AppliedDiscounts)
                 {
-                    var discounts = appliedDiscont.DiscountSumByOrderItemId.Where(d =>
+                    var discounts = appliedDiscount.DiscountSumByOrderItemId.Where(d =>
                         d.Key == service.Id &&
                         d.Value > decimal.Zero);
                     foreach (var discount in discounts)
@@ -156,14 +156,13 @@ namespace Get.Front.WelteRix.DTOs
                     }
                 }
 
-                // The null-conditional on service is redundant after the loop variable, but
                 // Periods may be null and falls back to an empty list.
-                var periods = service?.Periods ?? new List<IOrderServiceItemPeriod>();
+                var periods = service.Periods ?? new List<IOrderServiceItemPeriod>();
                 foreach (var period in periods)
                 {
-                    foreach (var appliedDiscont in order.AppliedDiscounts)
+                    foreach (var appliedDiscount in order.AppliedDiscounts)
                     {
-                        var discounts = appliedDiscont.DiscountSumByOrderItemId.Where(d =>
+                        var discounts = appliedDiscount.DiscountSumByOrderItemId.Where(d =>
                             d.Key == period.Id &&
                             d.Value > decimal.Zero);
                         foreach (var discount in discounts)
@@ -206,43 +205,40 @@ namespace Get.Front.WelteRix.DTOs
 		public Item(IOrderProductItem orderProductItem, int discountPercent)
 		{
 			var sum = orderProductItem.ResultSum;
-			decimal sum2 = 0;
-			var priceToIn = orderProductItem.Price * orderProductItem.Amount + (orderProductItem.AssignedModifiers?.Where(m => !m.Deleted && m.Cost > decimal.Zero).Select(s => s.Cost).Sum() ?? 0);
+			decimal modifiersSum = 0;
+			var price = orderProductItem.Price * orderProductItem.Amount + (orderProductItem.AssignedModifiers?.Where(m => !m.Deleted && m.Cost > decimal.Zero).Select(s => s.Cost).Sum() ?? 0);
 			foreach (var modifier in orderProductItem.AssignedModifiers?.Where(m => !m.Deleted && m.Cost > decimal.Zero) ?? new List<IOrderModifierItem>())
 			{
-				sum2 += modifier.ResultSum;
+				modifiersSum += modifier.ResultSum;
 			}
-			var totalSum = sum + sum2;
+			var totalSum = sum + modifiersSum;
 			Id = orderProductItem.Product.Id.ToString();
 			Name = orderProductItem.Product.Name;
 			Count = orderProductItem.Amount;
 			// Price and Total are minor units; the int cast truncates fractions of a cent, so
 			// 12.345 becomes 1234.
-			Price = (int)(priceToIn * 100);
+			Price = (int)(price * 100);
 			Discount = discountPercent;
 			Total = (int)(totalSum * 100);
 		}
 
         public Item(IOrderServiceItem orderServiceItem, int discountPercent)
         {
-            var sum = orderServiceItem.ResultSum;
-            var priceToIn = orderServiceItem.Cost;
-            var totalSum = sum;
             Id = orderServiceItem.Service.Id.ToString();
             Name = orderServiceItem.Service.Name;
             // A timed service is always sent as a single unit; its Cost already covers all
             // periods.
             Count = 1;
-            Price = (int)(priceToIn * 100);
+            Price = (int)(orderServiceItem.Cost * 100);
             Discount = discountPercent;
-            Total = (int)(totalSum * 100);
+            Total = (int)(orderServiceItem.ResultSum * 100);
         }
 
         public Item(IOrderCompoundItem compoundProductItem, int discountPercent)
 		{
 			var sum = compoundProductItem.PrimaryComponent.ResultSum;
-			decimal sum2 = 0;
-			var priceToIn = compoundProductItem.PrimaryComponent.Price * compoundProductItem.Amount + 
+			decimal modifiersSum = 0;
+			var price = compoundProductItem.PrimaryComponent.Price * compoundProductItem.Amount + 
 				(compoundProductItem.CommonModifiers
 				?.Where(m => !m.Deleted && m.Cost > decimal.Zero)
 				?.Select(m => m.Cost)
@@ -250,13 +246,13 @@ namespace Get.Front.WelteRix.DTOs
 			foreach (var modifier in compoundProductItem.CommonModifiers?.Where(m => !m.Deleted && m.Cost > decimal.Zero)
 					 ?? new List<IOrderModifierItem>())
 			{
-				sum2 += modifier.ResultSum;
+				modifiersSum += modifier.ResultSum;
 			}
-			var totalSum = sum + sum2;
+			var totalSum = sum + modifiersSum;
 			Id = compoundProductItem.PrimaryComponent.Product.Id.ToString();
 			Name = compoundProductItem.PrimaryComponent.Product.Name;
 			Count = compoundProductItem.Amount;
-			Price = (int)(priceToIn * 100);
+			Price = (int)(price * 100);
 			Discount = discountPercent;
 			Total = (int)(totalSum * 100);
 		}

@@ -24,8 +24,7 @@ namespace Get.Front.WelteRix.DTOs
         public Product() { }
 
         /// <summary>
-        /// The product must not be null: the Id read comes before the null-conditional, so the ?.
-        /// on TaxCategory only guards the category.
+        /// The product must not be null.
         /// </summary>
         public Product(IProduct product)
         {
@@ -34,7 +33,7 @@ namespace Get.Front.WelteRix.DTOs
             Price = product.Price;
             Unit = product.MeasuringUnitName;
             // A product with no tax category is sent with a null tax.
-            Tax = product?.TaxCategory != null ? new Tax(product) : null;
+            Tax = product.TaxCategory != null ? new Tax(product) : null;
         }
 
         public static List<Product> GetProducts(List<IProduct> products)
