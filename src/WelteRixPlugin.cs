@@ -48,7 +48,7 @@ namespace Get.Front.WelteRix
         /// <summary>
         /// Проверка, что скидка настроена корректно
         /// </summary>
-        private bool _discountCorrected => !DiscountType.Deleted
+        private bool DiscountCorrect => !DiscountType.Deleted
                                   && DiscountType.IsActive
                                   && DiscountType.CanApplyManually
                                   && DiscountType.CanApplySelectively
@@ -60,7 +60,7 @@ namespace Get.Front.WelteRix
         /// <summary>
         /// Проверка, что настройки для подключения корректные
         /// </summary>
-        private bool _apiSettingsCorrect =>
+        private bool ApiSettingsCorrect =>
             !string.IsNullOrEmpty(Properties.Settings.Default.EndPoint)
             && !string.IsNullOrEmpty(Properties.Settings.Default.Token);
 
@@ -177,7 +177,7 @@ namespace Get.Front.WelteRix
                 #region Логика выключения
 
                 // The order of the checks matters: PinCorrect fills Credentials, DiscountCreated
-                // fills DiscountType, and _discountCorrected dereferences DiscountType, so it must
+                // fills DiscountType, and DiscountCorrect dereferences DiscountType, so it must
                 // run only after DiscountCreated has returned true.
                 if (!PinCorrect) //пин код кривой 
                 {
@@ -196,7 +196,7 @@ namespace Get.Front.WelteRix
                     throw new Exception(
                         "Discount for working with orders of WelteRix guests is not configured.");
                 }
-                if (!_discountCorrected) //скидка кривая
+                if (!DiscountCorrect) //скидка кривая
                 {
                     Operations.AddErrorMessage(
                         $"Некорректная настройка у скидкм '{DiscountType.Name}'. Настройте скидку и перезагрузите iikoFront.",
@@ -206,7 +206,7 @@ namespace Get.Front.WelteRix
                         $"Incorrect setting for discount '{DiscountType.Name}'.");
                 }
 
-                if (!_apiSettingsCorrect) //настройки подключения не корректные
+                if (!ApiSettingsCorrect) //настройки подключения не корректные
                 {
                     Operations.AddErrorMessage(
                         "Некорректные настройки подключения к API в конфигурационном файле плагина для подключения к серверу Logus!",
@@ -291,7 +291,7 @@ namespace Get.Front.WelteRix
         }
 
         /// <summary>
-        /// Uses the same criteria as _discountCorrected, so every discount listed here would pass
+        /// Uses the same criteria as DiscountCorrect, so every discount listed here would pass
         /// the startup check if its Id were configured.
         /// </summary>
         private static void WriteDiscountsToLog()
