@@ -73,8 +73,6 @@ namespace Get.Front.WelteRix.Observers
         /// </summary>
         internal static async Task<OrderIdData> CancelOrder(IOrder order, bool isCancelIikoOrder = false)
         {
-            FailedOrder failedOrder = null;
-
             // This guard runs before any lookup, so it also suppresses repeats of calls that
             // returned early.
             if (_processedCanceledOrderId == order.Id)
@@ -103,8 +101,7 @@ namespace Get.Front.WelteRix.Observers
             {
                 LogHandler.LogPrinter.Error($"Failed cancel order {order.Number} ({order.Id}) with ExternalId: {data.SendOrderResponse.OrderId}");
 
-                failedOrder = new FailedOrder(order.Id, data.SendOrderResponse.OrderId);
-                OrdersDb.AddFailedCloseOrder(failedOrder);
+                OrdersDb.AddFailedCloseOrder(new FailedOrder(order.Id, data.SendOrderResponse.OrderId));
 
                 return null;
             }

@@ -37,7 +37,7 @@ namespace Get.Front.WelteRix.Timers
             // hours by default.
             _timer = new Timer(SendNomenclature, null,
                 TimeSpan.FromSeconds(0),
-                TimeSpan.FromSeconds(Settings.Default.SendProductsTimeout.TotalSeconds));
+                Settings.Default.SendProductsTimeout);
         }
 
         /// <summary>
