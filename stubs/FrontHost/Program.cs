@@ -33,7 +33,6 @@ namespace FrontHost
                 Console.WriteLine($"button {i + 1}: {terminal.Buttons[i]}");
             Console.WriteLine(Help);
 
-            var orders = new List<Order>();
             Order order = null;
             string line;
 
@@ -48,7 +47,7 @@ namespace FrontHost
                 Console.WriteLine($"> {line}");
                 try
                 {
-                    order = Act(terminal, orders, order, words);
+                    order = Act(terminal, order, words);
                 }
                 catch (Exception ex) when (ex is InvalidOperationException || ex is FormatException || ex is IndexOutOfRangeException || ex is ArgumentException)
                 {
@@ -64,7 +63,7 @@ namespace FrontHost
         }
 
         /// <summary>Carries out one action and returns the order the cashier has open after it.</summary>
-        private static Order Act(Terminal terminal, List<Order> orders, Order order, string[] words)
+        private static Order Act(Terminal terminal, Order order, string[] words)
         {
             Order Open() => order ?? throw new InvalidOperationException("no order: create one with 'order'");
 
@@ -78,11 +77,9 @@ namespace FrontHost
                     return order;
                 case "order":
                     var table = terminal.Data.Tables.First(t => t.Number == int.Parse(words[1]));
-                    order = terminal.CreateOrder(table, words.Skip(2).Select(w => ParseItem(terminal.Data, w)).ToList());
-                    orders.Add(order);
-                    return order;
+                    return terminal.CreateOrder(table, words.Skip(2).Select(w => ParseItem(terminal.Data, w)).ToList());
                 case "select":
-                    return orders.First(o => o.Number == int.Parse(words[1]));
+                    return (Order)terminal.GetOrders(true, true).First(o => o.Number == int.Parse(words[1]));
                 case "screen":
                     terminal.ShowScreen(words[1] == "edit" ? Terminal.OrderEditScreen
                         : words[1] == "pay" ? Terminal.OrderPayScreen : Terminal.OtherScreen);
